@@ -1,0 +1,6 @@
+namespace ZalveLix
+{
+    class ExportDosesCollection : DosesCollectionBase<ExportDoseItem> 
+    {
+    }
+}
