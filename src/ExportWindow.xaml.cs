@@ -17,8 +17,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows.Threading;
-using ZalveLix.Controls.QualityPerformance;
-using ZalveLix.Utility.Database;
 using System.Diagnostics;
 using System.IO;
 

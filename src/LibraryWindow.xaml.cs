@@ -6,10 +6,8 @@
  * item, and release or lost capture clears the item. DurationToSizeConverter turns a duration in
  * milliseconds into an estimated size label.
  */
-using Amp;
 using ZalveLix.Controls;
 using ZalveLix.Utility;
-using ZalveLix.Utility.Database;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -17,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using Amp.Dose;
 using System.Drawing;
 using Point = System.Windows.Point;
 using System.IO;
@@ -71,6 +68,20 @@ namespace ZalveLix
         {
             // Conversion works one way only; a two-way binding that writes back would throw.
             throw new NotSupportedException();
+        }
+    }
+
+
+    public static class DurationToStringConverter
+    {
+        /// <summary>
+        /// Turns milliseconds into hours, minutes and seconds, for example 3723000 into
+        /// "01:02:03".
+        /// </summary>
+        public static string Convert(int durationMilliseconds)
+        {
+            TimeSpan duration = TimeSpan.FromMilliseconds(durationMilliseconds);
+            return string.Format("{0:00}:{1:00}:{2:00}", (int)duration.TotalHours, duration.Minutes, duration.Seconds);
         }
     }
 

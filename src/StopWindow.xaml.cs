@@ -34,7 +34,7 @@ public partial class StopWindow : Window
             mainWindow?._player.Stop();
             mainWindow?._backgroundMusicPlayer.Stop();
             mainWindow?.SetActiveDose(null);
-            mainWindow?.ResetQueueProgress(showInactiveBar: true);
+            mainWindow?.ResetQueueProgress(resetElapsed: true);
             mainWindow?.UpdateButtonStates();
             mainWindow?.UpdateQueueStatus();
             mainWindow?.UpdateVisualizationState();

@@ -1,0 +1,15 @@
+namespace ZalveLix
+{
+    /// <summary>
+    /// Which promotion UpsellWindow shows.
+    /// </summary>
+    public enum UpsellType
+    {
+        Skins,
+        DisableAd,
+        ExportMP3,
+        BgMusic,
+        Visuals,
+        Moodscapes
+    }
+}
