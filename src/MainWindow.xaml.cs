@@ -399,6 +399,7 @@ namespace ZalveLix
                     file.WriteLine("SelectedSkin=" + GetSkinCode(_activeSkin?.Name ?? "System Light"));
                     // Save volume levels
                     file.WriteLine("DoseVolume=" + _player.Volume.ToString());
+                    file.WriteLine("BackgroundVolume=" + backgroundVolumeSlider.Value.ToString());
                     // Save Activity Monitor Countdown Timer Location
                     file.WriteLine("ActivityMonitorTop=" + this.ActivityMonitorTop.ToString());
                     // Both coordinates are written even when they are NaN, and
@@ -2046,6 +2047,10 @@ namespace ZalveLix
             await Task.Delay(100);
             if (_currentState == PlaybackState.Stopped)
             {
+                if (beepBetweenDosesCheckBox.IsChecked == true)
+                {
+                    await PlayBeepBetweenDoses();
+                }
                 var nextDose = Librarian.Queue[index + 1];
                 BeginPlayback(nextDose);
             }
