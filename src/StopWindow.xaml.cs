@@ -27,10 +27,9 @@ public partial class StopWindow : Window
         Result = sender == stopButton ? StopResult.Stopped : StopResult.Paused;
         Close();
         
-        if(mainWindow != null) mainWindow._manualStop = true;
-        
         if (Result == StopResult.Stopped)
         {
+            if(mainWindow != null) mainWindow._manualStop = true;
             mainWindow?._player.Stop();
             mainWindow?._backgroundMusicPlayer.Stop();
             mainWindow?.SetActiveDose(null);
