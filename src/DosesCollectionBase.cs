@@ -96,7 +96,7 @@ namespace ZalveLix
 
         public bool IsReadOnly
         {
-            get { return true; }
+            get { return false; }
         }
 
         public IEnumerator<T> GetEnumerator()

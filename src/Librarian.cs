@@ -100,6 +100,9 @@ namespace ZalveLix
                 return true;
             }
 
+            // Already in the Doses folder, e.g. added after startup: add it as it is
+            _library.Add(item);
+            _playbackQueue.Add(new PlayDoseItem(item));
             return true;
         }
 

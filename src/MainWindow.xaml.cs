@@ -346,8 +346,6 @@ namespace ZalveLix
 
             SaveSettingsToFile(); // Overwrite the settings file without any background audio
 
-            // Registers OnPlaybackStateChanged on the player again.
-            _player.PlaybackStateChanged += OnPlaybackStateChanged;
             // Tick drives the live progress labels. CollectionChanged recomputes sums and button
             // states whenever the queue is edited.
             _player.Tick += OnPlaybackTimerTick;
@@ -809,7 +807,7 @@ namespace ZalveLix
 
         /// <summary>
         /// Shuts down in order: it stops the dose and background audio and closes the video and
-        /// mood windows. It then deletes the extracted temp folders, ends the WebView2 processes,
+        /// mood windows. It then deletes the extracted temp folders, ends its WebView2 processes,
         /// deletes their data folder, closes the Activity Monitor, saves settings and calls
         /// Environment.Exit(0). Exit ends the process right there, so the close is never cancelled
         /// and nothing after this handler runs.
@@ -889,16 +887,20 @@ namespace ZalveLix
 
             // Terminate msedgewebview2 processes
             Process[] webProcesses = Process.GetProcessesByName("msedgewebview2");
-            // GetProcessesByName returns every msedgewebview2 process this process can see, not
-            // only those started by this app. Each one is killed and then waited on, so this loop
-            // blocks until they have exited.
+            // GetProcessesByName returns every msedgewebview2 process this process can see; only
+            // the browser processes this app started are killed, each with its child processes,
+            // and waited on for at most five seconds.
             int terminatedCount = 0;
             foreach (Process process in webProcesses)
             {
+                if (!WebViewSetup.BrowserProcessIds.Contains(process.Id))
+                {
+                    continue;
+                }
                 try
                 {
-                    process.Kill();
-                    process.WaitForExit();
+                    process.Kill(true);
+                    process.WaitForExit(5000);
                     terminatedCount++;
                 }
                 catch (Exception ex)
@@ -2116,10 +2118,10 @@ namespace ZalveLix
 
         internal Task PlayBeepBetweenDoses()
         {
-            // Plays the between-doses beep from the SystemBeep temp folder on a thread-pool task.
-            // A missing file completes silently. Each call makes a new MediaPlayer, which closes
-            // itself when the media ends.
-            return Task.Run(() =>
+            // Plays the between-doses beep from the SystemBeep temp folder on the window's
+            // dispatcher, whose loop raises MediaEnded. A missing file completes silently. Each
+            // call makes a new MediaPlayer, which closes itself when the media ends.
+            return Dispatcher.InvokeAsync(() =>
             {
                 string tempSystemBeepFolderPath = System.IO.Path.Combine(Path.GetTempPath(), "zalveLix", "SystemBeep");
                 string beepFilePath = System.IO.Path.Combine(tempSystemBeepFolderPath, "Effect_BeepBetween.mp3");
@@ -2136,7 +2138,7 @@ namespace ZalveLix
                         beepPreview.Close();
                     };
                 }
-            });
+            }).Task;
         }
 
         // Play Beep Between Doses - Ends

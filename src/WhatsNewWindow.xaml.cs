@@ -2,8 +2,9 @@
  * Downloads an XML list of news items at startup, picks one at random and shows its image with a
  * progress bar, falling back to a built-in image when a request fails. A countdown from 10 keeps
  * the window open: Closing is cancelled while _useCounter is true, and only DisableCountdown
- * clears that flag, reached when the timer ends or More Info is used. A second timer writes a
- * connection warning into the loading overlay after 10 seconds.
+ * clears that flag, reached when the timer ends, More Info is used or loading fails with an error
+ * other than a request failure. A second timer writes a connection warning into the loading
+ * overlay after 10 seconds.
  */
 using System;
 using System.Collections.Generic;
@@ -110,6 +111,7 @@ public partial class WhatsNewWindow : Window, INotifyPropertyChanged
         catch (Exception ex)
         {
             Trace.WriteLine($"Error: {ex.Message}");
+            DisableCountdown();
             Close();
         }
     }
@@ -210,7 +212,7 @@ public partial class WhatsNewWindow : Window, INotifyPropertyChanged
             response.EnsureSuccessStatusCode();
 
             long? contentLength = response.Content.Headers.ContentLength ?? 1; // Prevent division by zero
-            var imageBytes = new byte[contentLength.Value];
+            using var imageBytes = new MemoryStream();
 
             using (var stream = await response.Content.ReadAsStreamAsync())
             {
@@ -220,7 +222,7 @@ public partial class WhatsNewWindow : Window, INotifyPropertyChanged
 
                 while ((bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length)) > 0)
                 {
-                    Array.Copy(buffer, 0, imageBytes, totalBytesRead, bytesRead);
+                    imageBytes.Write(buffer, 0, bytesRead);
                     // With a Content-Length of 65536, two 8192-byte reads give 16384 bytes and a
                     // progress of 25.
                     totalBytesRead += bytesRead;
@@ -234,7 +236,7 @@ public partial class WhatsNewWindow : Window, INotifyPropertyChanged
             }
 
             // Convert bytes to BitmapImage
-            using (var ms = new MemoryStream(imageBytes))
+            using (var ms = new MemoryStream(imageBytes.ToArray()))
             {
                 var image = new BitmapImage();
                 image.BeginInit();

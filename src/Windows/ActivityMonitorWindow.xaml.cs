@@ -73,6 +73,7 @@ public partial class ActivityMonitorWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
+        TraceMessages.CollectionChanged -= TraceMessages_CollectionChanged;
         MainWindow.Instance.ActivityMonitorTop = this.Top;
         MainWindow.Instance.ActivityMonitorLeft = this.Left;
         // An undetermined box is saved as false.
