@@ -2397,7 +2397,7 @@ namespace ZalveLix
             // Stop all editing when playing or paused
             if (_player.IsPlaying || _player.IsPaused)
             {
-                _ = MessageBox.Show("Stop the Playing or Paused Dose to Edit Queue",
+                MessageBox.Show("Stop the Playing or Paused Dose to Edit Queue",
                     "Edit Queue", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -3950,21 +3950,11 @@ namespace ZalveLix
                     return;
             }
 
-            // The Image is built only to create the BitmapImage; just its Source is copied into
-            // the template.
-            Image image = new Image
-            {
-                Source = new BitmapImage(new Uri(imagePath)),
-                Width = 25,
-                Height = 25,
-                Stretch = Stretch.Fill
-            };
-
             // The whole button is drawn by this one Image, so it has no border or hover visuals of
             // its own.
             ControlTemplate customButtonTemplate = new ControlTemplate(typeof(Button));
             FrameworkElementFactory imageFactory = new FrameworkElementFactory(typeof(Image));
-            imageFactory.SetValue(Image.SourceProperty, image.Source);
+            imageFactory.SetValue(Image.SourceProperty, new BitmapImage(new Uri(imagePath)));
             imageFactory.SetValue(Image.WidthProperty, 25.0);
             imageFactory.SetValue(Image.HeightProperty, 25.0);
             imageFactory.SetValue(Image.StretchProperty, Stretch.Fill);
@@ -4045,17 +4035,9 @@ namespace ZalveLix
                     return;
             }
 
-            Image image = new Image
-            {
-                Source = new BitmapImage(new Uri(imagePath)),
-                Width = 25,
-                Height = 25,
-                Stretch = Stretch.Fill
-            };
-
             ControlTemplate customButtonTemplate = new ControlTemplate(typeof(Button));
             FrameworkElementFactory imageFactory = new FrameworkElementFactory(typeof(Image));
-            imageFactory.SetValue(Image.SourceProperty, image.Source);
+            imageFactory.SetValue(Image.SourceProperty, new BitmapImage(new Uri(imagePath)));
             imageFactory.SetValue(Image.WidthProperty, 25.0);
             imageFactory.SetValue(Image.HeightProperty, 25.0);
             imageFactory.SetValue(Image.StretchProperty, Stretch.Fill);
