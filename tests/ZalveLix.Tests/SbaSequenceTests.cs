@@ -71,8 +71,8 @@ namespace ZalveLix.Tests
 
             float[] samples = RenderAll(provider);
 
-            int change = 2 * 44100;
-            Assert.Equal(2 * 44100 * 2, samples.Length);
+            int change = 2 * SbaSequence.SampleRate;
+            Assert.Equal(2 * SbaSequence.SampleRate * 2, samples.Length);
             Assert.Equal(2000, provider.RenderedMilliseconds);
             Assert.Equal(0, provider.Read(new float[100]));
             Assert.True(Math.Abs(samples[change - 2]) > 0.001f && Math.Abs(samples[change - 1]) > 0.001f);
